@@ -115,10 +115,10 @@ static uint32_t GetTypeInfoCount(Lib *l) { return i32(l, l->tlb + 0x20); }
 static HRESULT GetTypeAttr(Info *t, TYPEATTR **pp)
 {
     Lib *l = t->lib;
-    long b = t->base, g = seg(l, 5) + i32(l, b + 0x2C);
+    long b = t->base, g = i32(l, b + 0x2C);
     TYPEATTR *a = &t->attr;
     memset(a, 0, sizeof *a);
-    if (i32(l, b + 0x2C) != -1 && in(l, g, 16)) memcpy(a->guid, l->buf + g, 16);
+    if (g != -1 && in(l, g += seg(l, 5), 16)) memcpy(a->guid, l->buf + g, 16);
     a->memidConstructor = a->memidDestructor = -1;
     a->typekind = i32(l, b) & 15;
     a->cFuncs = u16(l, b + 0x18);
