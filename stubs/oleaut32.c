@@ -82,6 +82,8 @@ static long pe(Lib *l)
     return i32(l, rsrc + d) - va + rsrc;
 }
 
+static uint32_t AddRef(Obj *o) { return __sync_add_and_fetch(&o->ref, 1); }
+
 static HRESULT QueryInterface(Obj *o, const unsigned char *iid, void **pp)
 {
     static const unsigned char tail[12] = { 0, 0, 0, 0, 0xC0, 0, 0, 0, 0, 0, 0, 0x46 };
@@ -92,12 +94,10 @@ static HRESULT QueryInterface(Obj *o, const unsigned char *iid, void **pp)
         *pp = NULL;
         return E_NOINTERFACE;
     }
-    __sync_add_and_fetch(&o->ref, 1);
+    AddRef(o);
     *pp = o;
     return 0;
 }
-
-static uint32_t AddRef(Obj *o) { return __sync_add_and_fetch(&o->ref, 1); }
 
 static uint32_t Release(Obj *o)
 {
@@ -134,7 +134,11 @@ static HRESULT GetTypeAttr(Info *t, TYPEATTR **pp)
 }
 
 /* A string of the string segment, by its offset in it (-1: none). */
-static uint16_t *str(Lib *l, int32_t o) { return o == -1 ? NULL : bstr(l, seg(l, 8) + o + 2, u16(l, seg(l, 8) + o)); }
+static uint16_t *str(Lib *l, int32_t o)
+{
+    long s = seg(l, 8) + o;
+    return o == -1 ? NULL : bstr(l, s + 2, u16(l, s));
+}
 
 static HRESULT GetDocumentation(Info *t, int32_t memid, uint16_t **name, uint16_t **doc, uint32_t *ctx, uint16_t **file)
 {
@@ -184,8 +188,9 @@ HRESULT LoadTypeLibEx(const uint16_t *file, int regkind, Lib **pp)
     if (f) {
         fseek(f, 0, SEEK_END);
         long size = ftell(f);
+        if (size < 0) size = 0;
         rewind(f);
-        if ((l->buf = malloc(size > 0 ? size : 1))) l->len = fread(l->buf, 1, size > 0 ? size : 0, f);
+        if ((l->buf = malloc(size + 1))) l->len = fread(l->buf, 1, size, f);
         fclose(f);
     }
     l->tlb = i32(l, 0) == MSFT ? 0 : pe(l);
