@@ -116,6 +116,7 @@ namespace CLSExport
                         // This copies the unmanaged TYPEATTR into a managed struct so typekind and
                         // guid can be read.
                         typeAttr = (System.Runtime.InteropServices.ComTypes.TYPEATTR)Marshal.PtrToStructure(pTypeAttr, typeof(System.Runtime.InteropServices.ComTypes.TYPEATTR));
+                        typeInfo.ReleaseTypeAttr(pTypeAttr);
                         if (typeAttr.typekind == System.Runtime.InteropServices.ComTypes.TYPEKIND.TKIND_COCLASS || bAll == true)
                         {
                             // Guid.ToString() has no braces, so they are added here. An example

@@ -1,8 +1,9 @@
 /* Stand-in for Windows' oleaut32.dll, for running CLSExport off Windows: only its type library
  * loader. LoadTypeLibEx reads an MSFT type library from a .tlb file, or from the TYPELIB resource 1
  * of a PE file (.dll, .ocx), and hands out ITypeLib / ITypeInfo objects with the members that
- * CLSExport calls (GetTypeInfoCount, GetTypeInfo, GetTypeAttr, GetDocumentation). Built by gcc
- * into liboleaut32.so beside CLSExport.exe, where Mono finds it for DllImport("oleaut32.dll"). */
+ * CLSExport calls (GetTypeInfoCount, GetTypeInfo, GetTypeAttr, ReleaseTypeAttr, GetDocumentation).
+ * Built by gcc into liboleaut32.so beside CLSExport.exe, where Mono finds it for
+ * DllImport("oleaut32.dll"). */
 #include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -31,7 +32,7 @@ typedef struct {
 typedef struct Lib Lib;
 typedef struct { void **vt; long ref; Lib *lib; } Obj;
 struct Lib { void **vt; long ref; Lib *lib; unsigned char *buf; long len, tlb, ti, seg; };
-typedef struct { void **vt; long ref; Lib *lib; long base; TYPEATTR attr; } Info;
+typedef struct { void **vt; long ref; Lib *lib; long base; } Info;
 
 static int in(Lib *l, long o, long n) { return o >= 0 && o + n <= l->len; }
 static int32_t i32(Lib *l, long o) { int32_t v = 0; if (in(l, o, 4)) memcpy(&v, l->buf + o, 4); return v; }
@@ -116,8 +117,7 @@ static HRESULT GetTypeAttr(Info *t, TYPEATTR **pp)
 {
     Lib *l = t->lib;
     long b = t->base, g = i32(l, b + 0x2C);
-    TYPEATTR *a = &t->attr;
-    memset(a, 0, sizeof *a);
+    TYPEATTR *a = calloc(1, sizeof *a);
     if (g != -1 && in(l, g += seg(l, 5), 16)) memcpy(a->guid, l->buf + g, 16);
     a->memidConstructor = a->memidDestructor = -1;
     a->typekind = i32(l, b) & 15;
@@ -132,6 +132,8 @@ static HRESULT GetTypeAttr(Info *t, TYPEATTR **pp)
     *pp = a;
     return 0;
 }
+
+static void ReleaseTypeAttr(Info *t, TYPEATTR *a) { free(a); }
 
 /* A string of the string segment, by its offset in it (-1: none). */
 static uint16_t *str(Lib *l, int32_t o)
@@ -152,7 +154,8 @@ static HRESULT GetDocumentation(Info *t, int32_t memid, uint16_t **name, uint16_
     return 0;
 }
 
-static void *infovt[13] = { QueryInterface, AddRef, Release, GetTypeAttr, [12] = GetDocumentation };
+static void *infovt[20] = { QueryInterface, AddRef, Release, GetTypeAttr, [12] = GetDocumentation,
+    [19] = ReleaseTypeAttr };
 
 static HRESULT GetTypeInfo(Lib *l, uint32_t i, Info **pp)
 {
